@@ -1,0 +1,22 @@
+namespace Slicinator.Tests;
+
+/// <summary>
+/// A fresh folder under the system temp folder, removed when the test ends.
+/// </summary>
+public sealed class TempFolder : IDisposable
+{
+    public string Path { get; } = Directory.CreateTempSubdirectory("slicinator-test-").FullName;
+
+    public string File(string name) => System.IO.Path.Combine(Path, name);
+
+    public void Dispose()
+    {
+        try
+        {
+            Directory.Delete(Path, recursive: true);
+        }
+        catch (IOException)
+        {
+        }
+    }
+}
