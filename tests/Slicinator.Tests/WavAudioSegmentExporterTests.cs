@@ -22,7 +22,7 @@ public sealed class WavAudioSegmentExporterTests : IDisposable
         };
         var lines = new List<string>();
 
-        var parts = new WavAudioSegmentExporter().ExportSegments(source, segments, _folder.File("parts"), new SyncProgress(lines));
+        var parts = new WavAudioSegmentExporter().ExportSegments(source, segments, _folder.File("parts"), new SyncProgress<string>(lines));
 
         Assert.Equal(new[] { 1, 3 }, parts.Select(p => p.SlideNumber));
         Assert.Equal(2, lines.Count);
@@ -34,10 +34,5 @@ public sealed class WavAudioSegmentExporterTests : IDisposable
     {
         using var reader = new WaveFileReader(path);
         return reader.TotalTime.TotalSeconds;
-    }
-
-    private sealed class SyncProgress(List<string> lines) : IProgress<string>
-    {
-        public void Report(string value) => lines.Add(value);
     }
 }

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Text.Json;
+using Slicinator.Models;
 
 namespace Slicinator.Core;
 
@@ -45,6 +46,81 @@ public static class VideoTools
             stream.GetProperty("width").GetInt32(),
             stream.GetProperty("height").GetInt32(),
             frameRate);
+    }
+
+    /// <summary>
+    /// Frames scaled to the given width (height kept in proportion) as 8-bit grey pixels, one array
+    /// a frame, so motion can be measured without decoding full-size colour frames.
+    /// </summary>
+    public static async Task<IReadOnlyList<byte[]>> ReadGrayFramesAsync(
+        string videoPath,
+        double framesPerSecond,
+        int width,
+        CancellationToken cancellationToken = default)
+    {
+        var info = await ProbeAsync(videoPath, cancellationToken).ConfigureAwait(false);
+        var height = Math.Max(1, (int)Math.Round((double)width * info.Height / Math.Max(1, info.Width)));
+        using var output = new MemoryStream();
+        await RunAsync("ffmpeg", new[]
+        {
+            "-v", "error", "-i", videoPath,
+            "-vf", FormattableString.Invariant($"fps={framesPerSecond},scale={width}:{height}"),
+            "-f", "rawvideo", "-pix_fmt", "gray", "-"
+        }, output, cancellationToken).ConfigureAwait(false);
+
+        var bytes = output.ToArray();
+        var frameSize = width * height;
+        var frames = new List<byte[]>(bytes.Length / frameSize);
+        for (var offset = 0; offset + frameSize <= bytes.Length; offset += frameSize)
+        {
+            frames.Add(bytes.AsSpan(offset, frameSize).ToArray());
+        }
+
+        return frames;
+    }
+
+    public static Task SaveFrameAsync(string videoPath, TimeSpan position, string pngPath, CancellationToken cancellationToken = default)
+    {
+        // -ss before -i seeks on key frames first, which keeps posters of long videos quick.
+        return RunAsync("ffmpeg", new[]
+        {
+            "-v", "error", "-y", "-ss", Seconds(position), "-i", videoPath, "-frames:v", "1", pngPath
+        }, Stream.Null, cancellationToken);
+    }
+
+    /// <summary>
+    /// A GIF gets a palette made from its own frames and loops forever; an MP4 is H.264 in
+    /// yuv420p, which every browser plays, without sound.
+    /// </summary>
+    public static Task ExportClipAsync(
+        string videoPath,
+        TimeSpan start,
+        TimeSpan end,
+        ExportMediaFormat format,
+        string outputPath,
+        CancellationToken cancellationToken = default)
+    {
+        var arguments = new List<string>
+        {
+            "-v", "error", "-y", "-ss", Seconds(start), "-t", Seconds(end - start), "-i", videoPath, "-an"
+        };
+        arguments.AddRange(format == ExportMediaFormat.AnimatedGif
+            ? new[]
+            {
+                "-vf", "fps=10,scale='min(1280,iw)':-1:flags=lanczos,split[a][b];[a]palettegen[p];[b][p]paletteuse",
+                "-loop", "0", "-f", "gif", outputPath
+            }
+            : new[]
+            {
+                "-vf", "scale=trunc(iw/2)*2:trunc(ih/2)*2", "-c:v", "libx264", "-pix_fmt", "yuv420p",
+                "-movflags", "+faststart", "-f", "mp4", outputPath
+            });
+        return RunAsync("ffmpeg", arguments, Stream.Null, cancellationToken);
+    }
+
+    private static string Seconds(TimeSpan time)
+    {
+        return Math.Max(0, time.TotalSeconds).ToString("0.###", CultureInfo.InvariantCulture);
     }
 
     private static string? GetString(JsonElement element, string name)
