@@ -245,7 +245,7 @@ public sealed class RecordingMetadataService
             envelope.SlideNotes);
     }
 
-    private static RecordedInteraction FromMetadataEvent(ScreenRecordingEvent metadataEvent)
+    internal static RecordedInteraction FromMetadataEvent(ScreenRecordingEvent metadataEvent)
     {
         var properties = metadataEvent.Properties;
         var kind = GetProperty(properties, "kind") ?? FormatKind(metadataEvent);
