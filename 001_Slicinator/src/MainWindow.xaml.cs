@@ -267,28 +267,28 @@ public partial class MainWindow : Window
         var titleBarButtons = new StackPanel { Orientation = Orientation.Horizontal };
         TitleBar.Child = titleBarButtons;
 
-        NewRecordingButton = new Button();
+        NewRecordingButton = new Button { Content = "New recording" };
         NewRecordingButton.Click += NewRecordingButton_Click;
 
-        OverflowMenuButton = new Button();
+        OverflowMenuButton = new Button { Content = "More" };
         OverflowMenuButton.Click += OverflowMenuButton_Click;
         OverflowMenu = new ContextMenu();
-        CheckForUpdatesMenuItem = new MenuItem();
+        CheckForUpdatesMenuItem = new MenuItem { Header = "Check for updates" };
         CheckForUpdatesMenuItem.Click += CheckForUpdatesMenuItem_Click;
-        var sendFeedbackMenuItem = new MenuItem();
+        var sendFeedbackMenuItem = new MenuItem { Header = "Send feedback" };
         sendFeedbackMenuItem.Click += SendFeedbackMenuItem_Click;
-        var aboutMenuItem = new MenuItem();
+        var aboutMenuItem = new MenuItem { Header = "About Slicinator" };
         aboutMenuItem.Click += AboutMenuItem_Click;
         OverflowMenu.Items.Add(CheckForUpdatesMenuItem);
         OverflowMenu.Items.Add(sendFeedbackMenuItem);
         OverflowMenu.Items.Add(aboutMenuItem);
         OverflowMenuButton.ContextMenu = OverflowMenu;
 
-        BtnMinimize = new Button();
+        BtnMinimize = new Button { Content = "Minimize" };
         BtnMinimize.Click += Minimize_Click;
-        BtnMaximizeRestore = new Button();
+        BtnMaximizeRestore = new Button { Content = "Maximize" };
         BtnMaximizeRestore.Click += MaximizeRestore_Click;
-        BtnWindowClose = new Button();
+        BtnWindowClose = new Button { Content = "Close" };
         BtnWindowClose.Click += Close_Click;
 
         AddChildren(titleBarButtons, NewRecordingButton, OverflowMenuButton, BtnMinimize, BtnMaximizeRestore, BtnWindowClose);
@@ -393,7 +393,7 @@ public partial class MainWindow : Window
         var idleContent = new StackPanel();
         IdleRecordPanel.Children.Add(new ScrollViewer { Content = idleContent });
 
-        RefreshTargetsButton = new Button();
+        RefreshTargetsButton = new Button { Content = "Refresh displays" };
         RefreshTargetsButton.Click += RefreshTargetsButton_Click;
         CaptureTargetListBox = new ListBox();
         CaptureTargetListBox.SelectionChanged += CaptureTargetListBox_SelectionChanged;
@@ -401,7 +401,7 @@ public partial class MainWindow : Window
         CustomRegionTile = new Border { Focusable = true };
         CustomRegionTile.KeyDown += CustomRegionTile_KeyDown;
         CustomRegionTile.MouseLeftButtonUp += CustomRegionTile_MouseLeftButtonUp;
-        ClearCustomRegionButton = new Button();
+        ClearCustomRegionButton = new Button { Content = "Clear region" };
         ClearCustomRegionButton.Click += ClearCustomRegionButton_Click;
         CustomRegionIconSurface = new Border();
         CustomRegionIconPath = new UiPath();
@@ -437,7 +437,7 @@ public partial class MainWindow : Window
         CustomRegionInfoBlock.Child = customRegionInfoContent;
 
         AppWindowPanel = new Border();
-        RefreshWindowTargetsButton = new Button();
+        RefreshWindowTargetsButton = new Button { Content = "Refresh windows" };
         RefreshWindowTargetsButton.Click += RefreshWindowTargetsButton_Click;
         WindowTargetListBox = new ListBox();
         WindowTargetListBox.SelectionChanged += WindowTargetListBox_SelectionChanged;
@@ -448,32 +448,32 @@ public partial class MainWindow : Window
         AppWindowInfoBlock = new Border();
         AppWindowInfoTitle = new TextBlock();
         AppWindowInfoDetail = new TextBlock();
-        var clearAppWindowButton = new Button();
+        var clearAppWindowButton = new Button { Content = "Clear window" };
         clearAppWindowButton.Click += ClearAppWindowButton_Click;
         var appWindowInfoContent = new StackPanel();
         AddChildren(appWindowInfoContent, AppWindowInfoTitle, AppWindowInfoDetail, clearAppWindowButton);
         AppWindowInfoBlock.Child = appWindowInfoContent;
 
-        CaptureCursorCheckBox = new CheckBox();
+        CaptureCursorCheckBox = new CheckBox { Content = "Capture cursor" };
         CaptureCursorCheckBox.Checked += CaptureCursorCheckBox_Changed;
         CaptureCursorCheckBox.Unchecked += CaptureCursorCheckBox_Changed;
 
         CursorDetailOptions = new Grid();
-        CursorSizeNormalRadioButton = new RadioButton();
+        CursorSizeNormalRadioButton = new RadioButton { Content = "Normal cursor" };
         CursorSizeNormalRadioButton.Checked += RecordingPreference_Changed;
-        CursorSizeLargeRadioButton = new RadioButton();
+        CursorSizeLargeRadioButton = new RadioButton { Content = "Large cursor" };
         CursorSizeLargeRadioButton.Checked += RecordingPreference_Changed;
-        ClickFlashCheckBox = new CheckBox();
+        ClickFlashCheckBox = new CheckBox { Content = "Show click flash" };
         ClickFlashCheckBox.Checked += RecordingPreference_Changed;
         ClickFlashCheckBox.Unchecked += RecordingPreference_Changed;
         var cursorDetailContent = new StackPanel();
         AddChildren(cursorDetailContent, CursorSizeNormalRadioButton, CursorSizeLargeRadioButton, ClickFlashCheckBox);
         CursorDetailOptions.Children.Add(cursorDetailContent);
 
-        CountdownCheckBox = new CheckBox();
+        CountdownCheckBox = new CheckBox { Content = "Count down before recording" };
         CountdownCheckBox.Checked += RecordingPreference_Changed;
         CountdownCheckBox.Unchecked += RecordingPreference_Changed;
-        RecordMicrophoneCheckBox = new CheckBox();
+        RecordMicrophoneCheckBox = new CheckBox { Content = "Record microphone narration" };
         RecordMicrophoneCheckBox.Checked += RecordingPreference_Changed;
         RecordMicrophoneCheckBox.Unchecked += RecordingPreference_Changed;
 
@@ -506,13 +506,13 @@ public partial class MainWindow : Window
         AddChildren(AzureOpenAiSettingsPanel, AzureOpenAiEndpointTextBox, AzureOpenAiApiKeyBox,
             AzureOpenAiTranscriptionDeploymentTextBox, AzureOpenAiNotesDeploymentTextBox, AzureOpenAiApiVersionTextBox);
 
-        TestAiProviderButton = new Button();
+        TestAiProviderButton = new Button { Content = "Test provider" };
         TestAiProviderButton.Click += TestAiProviderButton_Click;
         AiProviderStatusText = new TextBlock();
         AddChildren(NarrationSettingsPanel, MicrophoneDeviceComboBox, AiProviderComboBox, OpenAiSettingsPanel,
             AzureOpenAiSettingsPanel, TestAiProviderButton, AiProviderStatusText);
 
-        RecordButton = new Button();
+        RecordButton = new Button { Content = "Record" };
         RecordButton.Click += RecordButton_Click;
         RecentRecordingsListBox = new ListBox();
         RecentRecordingsListBox.SelectionChanged += RecentRecordingsListBox_SelectionChanged;
@@ -521,7 +521,7 @@ public partial class MainWindow : Window
         ImportDropTarget.PreviewDragEnter += ImportDropTarget_PreviewDragOver;
         ImportDropTarget.PreviewDragOver += ImportDropTarget_PreviewDragOver;
         ImportDropTarget.PreviewDrop += ImportDropTarget_PreviewDrop;
-        ImportButton = new Button();
+        ImportButton = new Button { Content = "Import video…" };
         ImportButton.Click += ImportButton_Click;
         ImportDropTarget.Child = ImportButton;
 
@@ -581,13 +581,13 @@ public partial class MainWindow : Window
         SeekSlider.PreviewMouseLeftButtonUp += SeekSlider_PreviewMouseLeftButtonUp;
 
         var transportBar = new StackPanel { Orientation = Orientation.Horizontal };
-        PreviousInteractionButton = new Button();
+        PreviousInteractionButton = new Button { Content = "Previous interaction" };
         PreviousInteractionButton.Click += PreviousInteractionButton_Click;
-        PlayPauseButton = new Button();
+        PlayPauseButton = new Button { Content = "Play" };
         PlayPauseButton.Click += PlayPauseButton_Click;
-        PlaySelectedStepButton = new Button();
+        PlaySelectedStepButton = new Button { Content = "Play step" };
         PlaySelectedStepButton.Click += PlaySelectedStepButton_Click;
-        NextInteractionButton = new Button();
+        NextInteractionButton = new Button { Content = "Next interaction" };
         NextInteractionButton.Click += NextInteractionButton_Click;
         TransportPositionText = new TextBlock();
         AddChildren(transportBar, PreviousInteractionButton, PlayPauseButton, PlaySelectedStepButton,
@@ -595,15 +595,15 @@ public partial class MainWindow : Window
 
         var stepActions = new StackPanel { Orientation = Orientation.Horizontal };
         StepSelectionStatusText = new TextBlock();
-        DeleteSelectedStepsButton = new Button();
+        DeleteSelectedStepsButton = new Button { Content = "Delete" };
         DeleteSelectedStepsButton.Click += DeleteSelectedStepsButton_Click;
-        MergeSelectedStepsButton = new Button();
+        MergeSelectedStepsButton = new Button { Content = "Merge" };
         MergeSelectedStepsButton.Click += MergeSelectedStepsButton_Click;
-        AddMarkerButton = new Button();
+        AddMarkerButton = new Button { Content = "Add marker" };
         AddMarkerButton.Click += AddMarkerButton_Click;
-        RemoveMarkerButton = new Button();
+        RemoveMarkerButton = new Button { Content = "Remove marker" };
         RemoveMarkerButton.Click += RemoveMarkerButton_Click;
-        AnalyzeButton = new Button();
+        AnalyzeButton = new Button { Content = "Analyze again" };
         AnalyzeButton.Click += AnalyzeButton_Click;
         AddChildren(stepActions, StepSelectionStatusText, DeleteSelectedStepsButton, MergeSelectedStepsButton,
             AddMarkerButton, RemoveMarkerButton, AnalyzeButton);
@@ -613,7 +613,7 @@ public partial class MainWindow : Window
 
         var editFooter = new StackPanel { Orientation = Orientation.Horizontal };
         ExportReadyCountText = new TextBlock();
-        GoToExportButton = new Button();
+        GoToExportButton = new Button { Content = "Go to export" };
         GoToExportButton.Click += GoToExportButton_Click;
         AddChildren(editFooter, ExportReadyCountText, GoToExportButton);
 
@@ -648,7 +648,7 @@ public partial class MainWindow : Window
             swatch.MouseLeftButtonUp += CustomBackgroundSwatch_MouseLeftButtonUp;
             CustomBackgroundSwatchPanel.Children.Add(swatch);
         }
-        CustomBackgroundColorPickerButton = new Button();
+        CustomBackgroundColorPickerButton = new Button { Content = "More colours…" };
         CustomBackgroundColorPickerButton.Click += CustomBackgroundColorPickerButton_Click;
         CustomBackgroundSwatchPanel.Children.Add(CustomBackgroundColorPickerButton);
         var selectedColorRow = new StackPanel { Orientation = Orientation.Horizontal };
@@ -660,23 +660,23 @@ public partial class MainWindow : Window
 
         ExportMediaFormatComboBox = new ComboBox();
         ExportMediaFormatComboBox.SelectionChanged += ExportPreference_Changed;
-        ExportAutoplayCheckBox = new CheckBox();
+        ExportAutoplayCheckBox = new CheckBox { Content = "Autoplay on slide enter" };
         ExportAutoplayCheckBox.Checked += ExportPreference_Changed;
         ExportAutoplayCheckBox.Unchecked += ExportPreference_Changed;
-        ExportDoneIndicatorCheckBox = new CheckBox();
+        ExportDoneIndicatorCheckBox = new CheckBox { Content = "Show done mark" };
         ExportDoneIndicatorCheckBox.Checked += ExportPreference_Changed;
         ExportDoneIndicatorCheckBox.Unchecked += ExportPreference_Changed;
 
-        ExportButton = new Button();
+        ExportButton = new Button { Content = "Export slides" };
         ExportButton.Click += ExportButton_Click;
-        ExportingButton = new Button { Visibility = Visibility.Collapsed };
+        ExportingButton = new Button { Content = "Exporting…", Visibility = Visibility.Collapsed };
 
         ExportCompletePanel = new Grid { Visibility = Visibility.Collapsed };
         var exportCompleteContent = new StackPanel();
         ExportCompletePathText = new TextBlock();
-        var openExportButton = new Button();
+        var openExportButton = new Button { Content = "Open export" };
         openExportButton.Click += OpenExportButton_Click;
-        var resetExportButton = new Button();
+        var resetExportButton = new Button { Content = "Export again" };
         resetExportButton.Click += ResetExportButton_Click;
         AddChildren(exportCompleteContent, ExportCompletePathText, openExportButton, resetExportButton);
         ExportCompletePanel.Children.Add(exportCompleteContent);
@@ -710,7 +710,7 @@ public partial class MainWindow : Window
         RecordingPreviewBorder.Child = recordingPreviewContent;
         RecordingStatusTitle = new TextBlock();
         RecordingStatusDetail = new TextBlock();
-        StopButton = new Button();
+        StopButton = new Button { Content = "Stop" };
         StopButton.Click += StopButton_Click;
         AddChildren(recordingContent, RecordingPreviewBorder, RecordingStatusTitle, RecordingStatusDetail, StopButton);
         RecordingStatePanel.Children.Add(recordingContent);
@@ -744,9 +744,9 @@ public partial class MainWindow : Window
         SavedFileTitleText = new TextBlock();
         SavedFileMetaText = new TextBlock();
         var doneActions = new StackPanel { Orientation = Orientation.Horizontal };
-        DiscardButton = new Button();
+        DiscardButton = new Button { Content = "Discard" };
         DiscardButton.Click += DiscardButton_Click;
-        AnalyzeRecordingButton = new Button();
+        AnalyzeRecordingButton = new Button { Content = "Analyze" };
         AnalyzeRecordingButton.Click += AnalyzeButton_Click;
         AddChildren(doneActions, DiscardButton, AnalyzeRecordingButton);
         AddChildren(doneContent, SavedPreviewSurface, SavedFileTitleText, SavedFileMetaText, doneActions);
@@ -759,9 +759,9 @@ public partial class MainWindow : Window
         // Overlays
         NewRecordingConfirmOverlay = new Grid { Visibility = Visibility.Collapsed };
         var newRecordingConfirmContent = new StackPanel();
-        var cancelNewRecordingButton = new Button();
+        var cancelNewRecordingButton = new Button { Content = "Keep current recording" };
         cancelNewRecordingButton.Click += CancelNewRecordingButton_Click;
-        var confirmNewRecordingButton = new Button();
+        var confirmNewRecordingButton = new Button { Content = "Start new recording" };
         confirmNewRecordingButton.Click += ConfirmNewRecordingButton_Click;
         AddChildren(newRecordingConfirmContent, cancelNewRecordingButton, confirmNewRecordingButton);
         NewRecordingConfirmOverlay.Children.Add(newRecordingConfirmContent);
@@ -770,13 +770,13 @@ public partial class MainWindow : Window
         var aboutContent = new StackPanel();
         AboutVersionText = new TextBlock();
         AboutCopyrightText = new TextBlock();
-        var privacyButton = new Button();
+        var privacyButton = new Button { Content = "Privacy" };
         privacyButton.Click += PrivacyButton_Click;
-        var termsButton = new Button();
+        var termsButton = new Button { Content = "Terms" };
         termsButton.Click += TermsButton_Click;
-        var licenseButton = new Button();
+        var licenseButton = new Button { Content = "License" };
         licenseButton.Click += LicenseButton_Click;
-        var closeAboutButton = new Button();
+        var closeAboutButton = new Button { Content = "Close" };
         closeAboutButton.Click += CloseAboutButton_Click;
         AddChildren(aboutContent, AboutVersionText, AboutCopyrightText, privacyButton, termsButton, licenseButton, closeAboutButton);
         AboutOverlay.Children.Add(aboutContent);

@@ -29,7 +29,7 @@ public sealed class ScreenRecorder : IDisposable
     private Process? _ffmpeg;
     private Task? _captureTask;
     private CancellationTokenSource? _stop;
-    private WaveInEvent? _microphone;
+    private WaveIn? _microphone;
     private WaveFileWriter? _audioWriter;
     private TaskCompletionSource? _audioStopped;
     private long _audioBytes;
@@ -164,7 +164,7 @@ public sealed class ScreenRecorder : IDisposable
         _audioPath = audioPath;
         _audioBytes = 0;
         _audioStopped = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        _microphone = new WaveInEvent
+        _microphone = new WaveIn
         {
             DeviceNumber = _options.MicrophoneDeviceNumber,
             WaveFormat = new WaveFormat(44100, 16, 1)

@@ -152,7 +152,7 @@ public sealed class SlideDeckExporter
     /// <summary>
     /// Text on a custom background is white or near-black, whichever reads better on it.
     /// </summary>
-    private static (string Background, string Foreground) GetThemeColors(RecordingPreferences preferences)
+    public static (string Background, string Foreground) GetThemeColors(RecordingPreferences preferences)
     {
         switch (preferences.ExportTheme)
         {
