@@ -275,6 +275,8 @@ public partial class MainWindow
         var name = $"Recording {DateTime.Now:yyyy-MM-dd HH-mm-ss}";
         var videoPath = Path.Combine(RecordingsDirectory, name + ".mp4");
         var audioPath = _preferences.RecordMicrophoneAudio ? Path.ChangeExtension(videoPath, ".wav") : null;
+        // The region overlay would otherwise be captured into the video.
+        HideCustomRegionOverlay();
         PauseSavedPreview();
         _countdownRunning = true;
         RecordingDisplayLabel.Text = label;
