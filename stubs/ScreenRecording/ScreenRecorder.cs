@@ -18,6 +18,7 @@ public sealed class ScreenRecorder : IDisposable
     public const double FrameRate = 15;
 
     private static readonly TimeSpan ClickFlashLength = TimeSpan.FromMilliseconds(450);
+    private static readonly TimeSpan FrameEventInterval = TimeSpan.FromMilliseconds(200);
 
     private readonly ScreenRecordingOptions _options;
     private readonly List<(Point Position, TimeSpan At)> _clickFlashes = new();
@@ -194,6 +195,7 @@ public sealed class ScreenRecorder : IDisposable
         var frame = new byte[_bounds.Width * _bounds.Height * 4];
         var input = _ffmpeg!.StandardInput.BaseStream;
         long written = 0;
+        TimeSpan? lastFrameEvent = null;
         while (!token.IsCancellationRequested)
         {
             CaptureFrame(bitmap, frame);
@@ -203,7 +205,12 @@ public sealed class ScreenRecorder : IDisposable
                 input.Write(frame);
             }
 
-            FrameCaptured?.Invoke(this, new ScreenRecorderFrame((byte[])frame.Clone(), _bounds.Width, _bounds.Height));
+            // A preview needs only a few frames a second, and each copy is a full frame.
+            if (lastFrameEvent is null || _clock.Elapsed - lastFrameEvent >= FrameEventInterval)
+            {
+                lastFrameEvent = _clock.Elapsed;
+                FrameCaptured?.Invoke(this, new ScreenRecorderFrame((byte[])frame.Clone(), _bounds.Width, _bounds.Height));
+            }
             var wait = TimeSpan.FromSeconds(written / FrameRate) - _clock.Elapsed;
             if (wait > TimeSpan.Zero)
             {
