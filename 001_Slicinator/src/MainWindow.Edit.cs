@@ -261,7 +261,8 @@ public partial class MainWindow
             var steps = await _analyzer.FindSegmentsAsync(videoPath, Interactions, new Progress<AnalysisStage>(stage => MarkStage((int)stage)));
             MarkStage(TranscriptStage);
             var notes = _slideNotes;
-            if (_aiNotesService.IsConfigured(_preferences) && _currentDetails?.AudioPath is { } audioPath)
+            var aiConfigured = _aiNotesService.IsConfigured(_preferences);
+            if (aiConfigured && _currentDetails?.AudioPath is { } audioPath)
             {
                 var result = await _aiNotesService.GenerateSlideNotesAsync(
                     _preferences, audioPath, steps, GetWorkingDirectory(), new Progress<string>(line => AnalyzeProgressLabel.Text = line));
@@ -270,7 +271,7 @@ public partial class MainWindow
             }
             else
             {
-                _stageStates[TranscriptStage] = _aiNotesService.IsConfigured(_preferences)
+                _stageStates[TranscriptStage] = aiConfigured
                     ? "Skipped: this recording has no narration"
                     : "Skipped: AI notes are not set up";
             }
