@@ -57,6 +57,8 @@ public partial class MainWindow
         AnalyzeProgressBar.Height = 8;
         AnalyzeProgressBar.Maximum = 100;
         PreviewPlayer.Height = 360;
+        // A paused player draws the frame it seeks to only with scrubbing on.
+        PreviewPlayer.ScrubbingEnabled = true;
         EmptyPreviewText.Text = "Record or import a video to edit its steps.";
         TimelineMarkersCanvas.Height = 40;
         TimelineMarkersCanvas.ClipToBounds = true;
@@ -260,7 +262,7 @@ public partial class MainWindow
         {
             var steps = await _analyzer.FindSegmentsAsync(videoPath, Interactions, new Progress<AnalysisStage>(stage => MarkStage((int)stage)));
             MarkStage(TranscriptStage);
-            var notes = _slideNotes;
+            var notes = StepTimeline.MatchNotes(steps, _slideNotes);
             var aiConfigured = _aiNotesService.IsConfigured(_preferences);
             if (aiConfigured && _currentDetails?.AudioPath is { } audioPath)
             {
@@ -357,7 +359,8 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Applies an edit from StepTimeline; the same list back means the edit did not apply.
+    /// Applies an edit from StepTimeline, moving the slide notes with their steps; the same list
+    /// back means the edit did not apply.
     /// </summary>
     private void SetSteps(IReadOnlyList<VideoSegment> steps, int? selectIndex)
     {
@@ -367,6 +370,7 @@ public partial class MainWindow
             return;
         }
 
+        _slideNotes = StepTimeline.MatchNotes(steps, _slideNotes);
         _steps = steps;
         RefreshStepList(selectIndex);
         UpdateStepBar();

@@ -1,3 +1,4 @@
+using ScreenRecording.Metadata;
 using Slicinator.Core;
 using Slicinator.Models;
 
@@ -34,6 +35,22 @@ public sealed class StepTimelineTests
         Assert.Equal(StepTimeline.BoundaryMargin, early[1].Start);
         Assert.Equal(early[1].Start, early[0].End);
         Assert.Equal(Seconds(5) - StepTimeline.BoundaryMargin, StepTimeline.MoveBoundary(Steps, 1, Seconds(20))[1].Start);
+    }
+
+    [Fact]
+    public void NotesFollowTheStepThatHoldsTheirMiddle()
+    {
+        IReadOnlyList<VideoSegment> steps = new[] { Step(0, 3.1), Step(3.1, 6.2), Step(6.2, 9) };
+        var notes = new[] { "A", "B", "C" }
+            .Select((text, index) => new ScreenRecordingSlideNote { SlideNumber = index + 1, StartMs = (long)steps[index].Start.TotalMilliseconds, EndMs = (long)steps[index].End.TotalMilliseconds, NotesText = text })
+            .ToArray();
+
+        string[] Slides(IReadOnlyList<VideoSegment> edited) =>
+            StepTimeline.MatchNotes(edited, notes).Select(note => $"{note.SlideNumber} {note.NotesText}").ToArray();
+
+        Assert.Equal(new[] { "1 B", "2 C" }, Slides(StepTimeline.Delete(steps, new[] { 0 })));
+        Assert.Equal(new[] { "1 A B", "2 C" }, Slides(StepTimeline.Merge(steps, 0, 1)));
+        Assert.Equal(new[] { "1 A", "2 B", "3 C" }, Slides(StepTimeline.MoveBoundary(steps, 1, Seconds(3.5))));
     }
 
     private static VideoSegment Step(double start, double end) => new(Seconds(start), Seconds(end));

@@ -1,3 +1,4 @@
+using ScreenRecording.Metadata;
 using Slicinator.Models;
 
 namespace Slicinator.Core;
@@ -82,6 +83,51 @@ public static class StepTimeline
         return joined
             ? Replace(steps, index - 1, index, previous! with { End = start }, moved)
             : Replace(steps, index, index, moved);
+    }
+
+    /// <summary>
+    /// Notes are matched to slides by number, so after the steps change each note moves to the
+    /// step that holds the middle of its own span and takes that step's number and times. Notes
+    /// that land on one step are joined in order; a note whose middle is in no step is dropped.
+    /// </summary>
+    public static IReadOnlyList<ScreenRecordingSlideNote> MatchNotes(IReadOnlyList<VideoSegment> steps, IReadOnlyList<ScreenRecordingSlideNote> notes)
+    {
+        var matched = new List<ScreenRecordingSlideNote>();
+        for (var index = 0; index < steps.Count; index++)
+        {
+            var step = steps[index];
+            var held = notes
+                .Where(note => HoldingStep(steps, TimeSpan.FromMilliseconds((note.StartMs + note.EndMs) / 2.0)) == index)
+                .OrderBy(note => note.StartMs)
+                .ToArray();
+            if (held.Length > 0)
+            {
+                matched.Add(held[0] with
+                {
+                    SlideNumber = index + 1,
+                    StartMs = (long)step.Start.TotalMilliseconds,
+                    EndMs = (long)step.End.TotalMilliseconds,
+                    NotesText = string.Join(" ", held.Select(note => note.NotesText)),
+                    RawTranscript = string.Join(" ", held.Select(note => note.RawTranscript)),
+                    UsedTranscriptFallback = held.Any(note => note.UsedTranscriptFallback)
+                });
+            }
+        }
+
+        return matched;
+    }
+
+    private static int HoldingStep(IReadOnlyList<VideoSegment> steps, TimeSpan time)
+    {
+        for (var index = 0; index < steps.Count; index++)
+        {
+            if (time >= steps[index].Start && time <= steps[index].End)
+            {
+                return index;
+            }
+        }
+
+        return -1;
     }
 
     private static IReadOnlyList<VideoSegment> Replace(IReadOnlyList<VideoSegment> steps, int first, int last, params VideoSegment[] replacement)
