@@ -21,6 +21,8 @@ public partial class App : System.Windows.Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        // The region overlay is only hidden, so the last-window rule would keep the app running.
+        ShutdownMode = ShutdownMode.OnMainWindowClose;
 
         var mainWindow = new MainWindow();
         MainWindow = mainWindow;

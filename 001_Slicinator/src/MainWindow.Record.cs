@@ -49,7 +49,7 @@ public partial class MainWindow
         CustomRegionTitle.Text = "Custom region";
         CustomRegionSubtitle.Text = "Drag a rectangle on a display";
         AppWindowTitle.Text = "App window";
-        AppWindowSubtitle.Text = "Follow one window";
+        AppWindowSubtitle.Text = "Record one window's area";
         foreach (var tile in new[] { CustomRegionTile, AppWindowTile })
         {
             tile.BorderThickness = new Thickness(2);
@@ -79,6 +79,12 @@ public partial class MainWindow
         RecordingStatusDetail.Text = "Press Stop when you are done.";
         CountdownCaptionText.Text = "Recording starts in";
         CountdownNumberText.FontSize = 64;
+        RecordingBadge.HorizontalAlignment = RecordingDisplayLabel.HorizontalAlignment = HorizontalAlignment.Left;
+        RecordingBadge.VerticalAlignment = VerticalAlignment.Top;
+        RecordingDisplayLabel.VerticalAlignment = VerticalAlignment.Bottom;
+        RecordingBadge.Margin = RecordingDisplayLabel.Margin = new Thickness(12);
+        RecordingPreviewPlaceholder.HorizontalAlignment = CountdownNumberText.HorizontalAlignment = CountdownCaptionText.HorizontalAlignment = HorizontalAlignment.Center;
+        RecordingPreviewPlaceholder.VerticalAlignment = VerticalAlignment.Center;
         _recordingTimer.Tick += (_, _) => RecordingElapsedText.Text = _recordingClock.Elapsed.ToString(@"mm\:ss");
 
         CaptureCursorCheckBox.IsChecked = _preferences.CaptureCursor;
@@ -451,7 +457,7 @@ public partial class MainWindow
         ResetToIdle();
         try
         {
-            foreach (var path in new[] { videoPath, ScreenRecordingMetadataStore.GetMetadataPath(videoPath), Path.ChangeExtension(videoPath, ".wav"), audioPath })
+            foreach (var path in new[] { videoPath, ScreenRecordingMetadataStore.GetMetadataPath(videoPath), audioPath })
             {
                 if (path is not null && File.Exists(path))
                 {
@@ -555,7 +561,7 @@ public partial class MainWindow
             {
                 var item = new ListBoxItem { Content = DisplayLabel(screens[index], index), Tag = screens[index] };
                 CaptureTargetListBox.Items.Add(item);
-                if (screens[index].DeviceName == GetSelectedScreen().DeviceName)
+                if (_preferences.InputMode == RecordingInputMode.Display && screens[index].DeviceName == GetSelectedScreen().DeviceName)
                 {
                     CaptureTargetListBox.SelectedItem = item;
                 }
@@ -704,6 +710,10 @@ public partial class MainWindow
         AppWindowInfoBlock.Visibility = mode == RecordingInputMode.AppWindow && _preferences.WindowDisplayName is not null ? Visibility.Visible : Visibility.Collapsed;
         AppWindowInfoTitle.Text = "Recording window";
         AppWindowInfoDetail.Text = _preferences.WindowDisplayName ?? string.Empty;
+        // With no display selected in the other modes, clicking one raises SelectionChanged.
+        WhileLoading(() => CaptureTargetListBox.SelectedItem = mode == RecordingInputMode.Display
+            ? CaptureTargetListBox.Items.OfType<ListBoxItem>().FirstOrDefault(item => item.Tag is WinFormsScreen screen && screen.DeviceName == GetSelectedScreen().DeviceName)
+            : null);
         if (mode != RecordingInputMode.CustomRegion)
         {
             HideCustomRegionOverlay();

@@ -48,6 +48,14 @@ public partial class MainWindow
         NativeWindowThemeService.ApplyTitleBar(this, AppThemeService.UseLightTheme());
         SetResourceReference(BackgroundProperty, "WindowBackground");
         SetResourceReference(ForegroundProperty, "Ink");
+        // WPF's own CheckBox and RadioButton styles take the system text colour, not the window's.
+        foreach (var type in new[] { typeof(CheckBox), typeof(RadioButton) })
+        {
+            var style = new Style(type);
+            style.Setters.Add(new Setter(ForegroundProperty, new DynamicResourceExtension("Ink")));
+            Resources[type] = style;
+        }
+
         Title = "Slicinator";
         Width = 1280;
         Height = 800;

@@ -42,8 +42,8 @@ public sealed class ScreenRecorder : IDisposable
     }
 
     /// <summary>
-    /// Raised on the capture thread for every frame; handlers that touch a window must marshal to
-    /// its dispatcher.
+    /// Raised on the capture thread a few times a second with the latest frame; handlers that touch
+    /// a window must marshal to its dispatcher.
     /// </summary>
     public event EventHandler<ScreenRecorderFrame>? FrameCaptured;
 
