@@ -92,29 +92,24 @@ public static class StepTimeline
     /// </summary>
     public static IReadOnlyList<ScreenRecordingSlideNote> MatchNotes(IReadOnlyList<VideoSegment> steps, IReadOnlyList<ScreenRecordingSlideNote> notes)
     {
-        var matched = new List<ScreenRecordingSlideNote>();
-        for (var index = 0; index < steps.Count; index++)
-        {
-            var step = steps[index];
-            var held = notes
-                .Where(note => HoldingStep(steps, TimeSpan.FromMilliseconds((note.StartMs + note.EndMs) / 2.0)) == index)
-                .OrderBy(note => note.StartMs)
-                .ToArray();
-            if (held.Length > 0)
+        return notes
+            .GroupBy(note => HoldingStep(steps, TimeSpan.FromMilliseconds((note.StartMs + note.EndMs) / 2.0)))
+            .Where(group => group.Key >= 0)
+            .OrderBy(group => group.Key)
+            .Select(group =>
             {
-                matched.Add(held[0] with
+                var held = group.OrderBy(note => note.StartMs).ToArray();
+                return held[0] with
                 {
-                    SlideNumber = index + 1,
-                    StartMs = (long)step.Start.TotalMilliseconds,
-                    EndMs = (long)step.End.TotalMilliseconds,
+                    SlideNumber = group.Key + 1,
+                    StartMs = (long)steps[group.Key].Start.TotalMilliseconds,
+                    EndMs = (long)steps[group.Key].End.TotalMilliseconds,
                     NotesText = string.Join(" ", held.Select(note => note.NotesText)),
                     RawTranscript = string.Join(" ", held.Select(note => note.RawTranscript)),
                     UsedTranscriptFallback = held.Any(note => note.UsedTranscriptFallback)
-                });
-            }
-        }
-
-        return matched;
+                };
+            })
+            .ToArray();
     }
 
     private static int HoldingStep(IReadOnlyList<VideoSegment> steps, TimeSpan time)
