@@ -75,11 +75,7 @@ public partial class MainWindow
 
     private void PreviewPane_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key is Key.Space or Key.Enter)
-        {
-            TogglePreviewPlayback();
-            e.Handled = true;
-        }
+        ActivateOnKey(e, TogglePreviewPlayback);
     }
 
     private void PreviewPane_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)

@@ -66,10 +66,9 @@ public partial class MainWindow
 
     private void ThemeCard_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key is Key.Enter or Key.Space && sender is Border { Tag: ExportSlideTheme theme })
+        if (sender is Border { Tag: ExportSlideTheme theme })
         {
-            PickTheme(theme);
-            e.Handled = true;
+            ActivateOnKey(e, () => PickTheme(theme));
         }
     }
 
@@ -95,10 +94,9 @@ public partial class MainWindow
 
     private void CustomBackgroundSwatch_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key is Key.Enter or Key.Space && sender is Border { Tag: string color })
+        if (sender is Border { Tag: string color })
         {
-            PickCustomBackground(color);
-            e.Handled = true;
+            ActivateOnKey(e, () => PickCustomBackground(color));
         }
     }
 

@@ -126,11 +126,7 @@ public partial class MainWindow
 
     private void CustomRegionTile_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key is Key.Enter or Key.Space)
-        {
-            SelectCustomRegion();
-            e.Handled = true;
-        }
+        ActivateOnKey(e, SelectCustomRegion);
     }
 
     private void CustomRegionTile_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
@@ -141,17 +137,12 @@ public partial class MainWindow
     private void ClearCustomRegionButton_Click(object sender, RoutedEventArgs e)
     {
         SavePreferences(_preferences with { CustomRegion = null, InputMode = RecordingInputMode.Display });
-        HideCustomRegionOverlay();
         UpdateCaptureModeVisuals();
     }
 
     private void AppWindowTile_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key is Key.Enter or Key.Space)
-        {
-            SelectAppWindowMode();
-            e.Handled = true;
-        }
+        ActivateOnKey(e, SelectAppWindowMode);
     }
 
     private void AppWindowTile_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
@@ -401,11 +392,7 @@ public partial class MainWindow
 
     private void SavedPreviewSurface_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key is Key.Enter or Key.Space)
-        {
-            ToggleSavedPreview();
-            e.Handled = true;
-        }
+        ActivateOnKey(e, ToggleSavedPreview);
     }
 
     private void SavedPreviewSurface_MouseEnter(object sender, MouseEventArgs e)
@@ -559,14 +546,21 @@ public partial class MainWindow
             var screens = WinFormsScreen.AllScreens;
             for (var index = 0; index < screens.Length; index++)
             {
-                var item = new ListBoxItem { Content = DisplayLabel(screens[index], index), Tag = screens[index] };
-                CaptureTargetListBox.Items.Add(item);
-                if (_preferences.InputMode == RecordingInputMode.Display && screens[index].DeviceName == GetSelectedScreen().DeviceName)
-                {
-                    CaptureTargetListBox.SelectedItem = item;
-                }
+                CaptureTargetListBox.Items.Add(new ListBoxItem { Content = DisplayLabel(screens[index], index), Tag = screens[index] });
             }
         });
+        ShowSelectedDisplay();
+    }
+
+    /// <summary>
+    /// The saved display shows as selected in Display mode only, so in the other modes clicking
+    /// a display raises SelectionChanged and switches back.
+    /// </summary>
+    private void ShowSelectedDisplay()
+    {
+        WhileLoading(() => CaptureTargetListBox.SelectedItem = _preferences.InputMode == RecordingInputMode.Display
+            ? CaptureTargetListBox.Items.OfType<ListBoxItem>().FirstOrDefault(item => item.Tag is WinFormsScreen screen && screen.DeviceName == GetSelectedScreen().DeviceName)
+            : null);
     }
 
     private static string DisplayLabel(WinFormsScreen screen, int index)
@@ -710,10 +704,7 @@ public partial class MainWindow
         AppWindowInfoBlock.Visibility = mode == RecordingInputMode.AppWindow && _preferences.WindowDisplayName is not null ? Visibility.Visible : Visibility.Collapsed;
         AppWindowInfoTitle.Text = "Recording window";
         AppWindowInfoDetail.Text = _preferences.WindowDisplayName ?? string.Empty;
-        // With no display selected in the other modes, clicking one raises SelectionChanged.
-        WhileLoading(() => CaptureTargetListBox.SelectedItem = mode == RecordingInputMode.Display
-            ? CaptureTargetListBox.Items.OfType<ListBoxItem>().FirstOrDefault(item => item.Tag is WinFormsScreen screen && screen.DeviceName == GetSelectedScreen().DeviceName)
-            : null);
+        ShowSelectedDisplay();
         if (mode != RecordingInputMode.CustomRegion)
         {
             HideCustomRegionOverlay();

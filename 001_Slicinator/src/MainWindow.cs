@@ -274,11 +274,7 @@ public partial class MainWindow
 
     private void StepContainer_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key is Key.Enter or Key.Space)
-        {
-            OpenStep(GetStepContainers().First(pair => pair.Container == sender).Step);
-            e.Handled = true;
-        }
+        ActivateOnKey(e, () => OpenStep(GetStepContainers().First(pair => pair.Container == sender).Step));
     }
 
     private void RecordStep_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
@@ -330,6 +326,18 @@ public partial class MainWindow
     private void CloseAboutButton_Click(object sender, RoutedEventArgs e)
     {
         AboutOverlay.Visibility = Visibility.Collapsed;
+    }
+
+    /// <summary>
+    /// Tiles, cards and panes stand in for buttons, so Enter and Space act on them as a click does.
+    /// </summary>
+    private static void ActivateOnKey(KeyEventArgs e, Action activate)
+    {
+        if (e.Key is Key.Enter or Key.Space)
+        {
+            activate();
+            e.Handled = true;
+        }
     }
 
     private void ToggleMaximize()
