@@ -168,6 +168,13 @@ public sealed class CustomRegionOverlay : System.Windows.Window
         var dx = point.X - _dragStart.X;
         var dy = point.Y - _dragStart.Y;
         var next = _dragStartRegion;
+        // A corner handle stops at the opposite edge, since Rect refuses a negative size;
+        // ClampRegion then widens the region back to the minimum from the edge that stays put.
+        if (_dragMode is not DragMode.Move)
+        {
+            dx = _dragMode is DragMode.TopLeft or DragMode.BottomLeft ? Math.Min(dx, next.Width) : Math.Max(dx, -next.Width);
+            dy = _dragMode is DragMode.TopLeft or DragMode.TopRight ? Math.Min(dy, next.Height) : Math.Max(dy, -next.Height);
+        }
 
         switch (_dragMode)
         {
@@ -241,6 +248,18 @@ public sealed class CustomRegionOverlay : System.Windows.Window
             }
 
             _region.Height = MinRegionSize;
+        }
+
+        // A left or top handle dragged past the display's edge gives up the part beyond it, so the
+        // opposite edge stays put.
+        if (_region.X < 0 && _dragMode is DragMode.TopLeft or DragMode.BottomLeft)
+        {
+            _region.Width += _region.X;
+        }
+
+        if (_region.Y < 0 && _dragMode is DragMode.TopLeft or DragMode.TopRight)
+        {
+            _region.Height += _region.Y;
         }
 
         // Position is clamped first, then the size is trimmed to what remains, so a window

@@ -62,6 +62,10 @@ public sealed class MetadataTests : IDisposable
         var withNotes = service.LoadDetails(video);
         Assert.Equal(2, withNotes.Interactions.Count);
         Assert.Equal(note, withNotes.SlideNotes!.Single());
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => service.SaveAiNotesAsync(
+            video, Array.Empty<ScreenRecordingTranscriptSegment>(), Array.Empty<ScreenRecordingSlideNote>(), new CancellationToken(true)));
+        Assert.Equal(2, service.LoadDetails(video).Interactions.Count);
     }
 
     [Fact]

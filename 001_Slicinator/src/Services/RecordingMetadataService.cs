@@ -102,12 +102,13 @@ public sealed class RecordingMetadataService
         ScreenRecordingMetadataEnvelope envelope;
         try
         {
-            // A missing or unreadable envelope is replaced by one with no events and zero size and
-            // rate.
+            // A missing envelope, or one that is not valid JSON, is replaced by one with no events
+            // and zero size and rate. Any other failed read (a locked file, an IO error, a
+            // cancelled token) is passed on, so the recorded events are not written over.
             envelope = await _metadataStore.ReadAsync(videoPath, cancellationToken).ConfigureAwait(false)
                        ?? ToEnvelope(videoPath, Array.Empty<RecordedInteraction>(), 0, 0, 0, null, null);
         }
-        catch
+        catch (ScreenRecordingMetadataException exception) when (exception.InnerException is JsonException)
         {
             envelope = ToEnvelope(videoPath, Array.Empty<RecordedInteraction>(), 0, 0, 0, null, null);
         }
