@@ -13,7 +13,7 @@ namespace Slicinator;
 /// region. _region is kept relative to the window's top-left corner; RegionChanged reports it in
 /// screen coordinates with even position and size.
 /// </summary>
-public sealed class CustomRegionOverlay : System.Windows.Window
+public sealed class CustomRegionOverlay : Window
 {
     /// <summary>
     /// Smallest width and height a drag can produce, unless the window itself is smaller.
@@ -25,11 +25,11 @@ public sealed class CustomRegionOverlay : System.Windows.Window
     /// </summary>
     private const int WsExToolWindow = 0x00000080;
 
-    private readonly System.Windows.Controls.Canvas _canvas = new();
+    private readonly Canvas _canvas = new();
     private readonly System.Windows.Shapes.Rectangle _outline;
     private readonly List<Ellipse> _handles = [];
-    private readonly System.Windows.Controls.Border _sizeLabel;
-    private readonly System.Windows.Controls.TextBlock _sizeText;
+    private readonly Border _sizeLabel;
+    private readonly TextBlock _sizeText;
     private System.Drawing.Rectangle _displayBounds;
     private Rect _region;
     private DragMode _dragMode;
@@ -41,13 +41,13 @@ public sealed class CustomRegionOverlay : System.Windows.Window
         AllowsTransparency = true;
         Background = System.Windows.Media.Brushes.Transparent;
         Focusable = false;
-        ResizeMode = System.Windows.ResizeMode.NoResize;
+        ResizeMode = ResizeMode.NoResize;
         ShowActivated = false;
         ShowInTaskbar = false;
-        SizeToContent = System.Windows.SizeToContent.Manual;
+        SizeToContent = SizeToContent.Manual;
         Topmost = true;
-        WindowStartupLocation = System.Windows.WindowStartupLocation.Manual;
-        WindowStyle = System.Windows.WindowStyle.None;
+        WindowStartupLocation = WindowStartupLocation.Manual;
+        WindowStyle = WindowStyle.None;
 
         _outline = new System.Windows.Shapes.Rectangle
         {
@@ -58,19 +58,19 @@ public sealed class CustomRegionOverlay : System.Windows.Window
             StrokeEndLineCap = PenLineCap.Round,
             StrokeStartLineCap = PenLineCap.Round,
             StrokeThickness = 2,
-            Cursor = System.Windows.Input.Cursors.SizeAll
+            Cursor = Cursors.SizeAll
         };
         _outline.MouseLeftButtonDown += (_, e) => BeginDrag(DragMode.Move, e);
 
-        _sizeText = new System.Windows.Controls.TextBlock
+        _sizeText = new TextBlock
         {
             Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(106, 220, 255)),
             FontFamily = new System.Windows.Media.FontFamily("Consolas"),
             FontSize = 11,
-            FontWeight = System.Windows.FontWeights.SemiBold,
+            FontWeight = FontWeights.SemiBold,
             Margin = new Thickness(8, 4, 8, 4)
         };
-        _sizeLabel = new System.Windows.Controls.Border
+        _sizeLabel = new Border
         {
             Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(232, 3, 7, 18)),
             CornerRadius = new CornerRadius(4),
@@ -80,10 +80,10 @@ public sealed class CustomRegionOverlay : System.Windows.Window
 
         _canvas.Children.Add(_outline);
         _canvas.Children.Add(_sizeLabel);
-        AddHandle(DragMode.TopLeft, System.Windows.Input.Cursors.SizeNWSE);
-        AddHandle(DragMode.TopRight, System.Windows.Input.Cursors.SizeNESW);
-        AddHandle(DragMode.BottomLeft, System.Windows.Input.Cursors.SizeNESW);
-        AddHandle(DragMode.BottomRight, System.Windows.Input.Cursors.SizeNWSE);
+        AddHandle(DragMode.TopLeft, Cursors.SizeNWSE);
+        AddHandle(DragMode.TopRight, Cursors.SizeNESW);
+        AddHandle(DragMode.BottomLeft, Cursors.SizeNESW);
+        AddHandle(DragMode.BottomRight, Cursors.SizeNWSE);
 
         Content = _canvas;
         MouseMove += OnMouseMove;
@@ -129,7 +129,7 @@ public sealed class CustomRegionOverlay : System.Windows.Window
     /// Handles must be added in the order TopLeft, TopRight, BottomLeft, BottomRight, because
     /// Render positions them by index.
     /// </summary>
-    private void AddHandle(DragMode mode, System.Windows.Input.Cursor cursor)
+    private void AddHandle(DragMode mode, Cursor cursor)
     {
         var handle = new Ellipse
         {
@@ -155,7 +155,7 @@ public sealed class CustomRegionOverlay : System.Windows.Window
         e.Handled = true;
     }
 
-    private void OnMouseMove(object? sender, System.Windows.Input.MouseEventArgs e)
+    private void OnMouseMove(object? sender, MouseEventArgs e)
     {
         if (_dragMode == DragMode.None || !IsMouseCaptured)
         {
@@ -211,7 +211,7 @@ public sealed class CustomRegionOverlay : System.Windows.Window
         RegionChanged?.Invoke(this, ToScreenRectangle());
     }
 
-    private void OnMouseLeftButtonUp(object? sender, System.Windows.Input.MouseButtonEventArgs e)
+    private void OnMouseLeftButtonUp(object? sender, MouseButtonEventArgs e)
     {
         if (_dragMode == DragMode.None)
         {
@@ -272,8 +272,8 @@ public sealed class CustomRegionOverlay : System.Windows.Window
 
     private void Render()
     {
-        System.Windows.Controls.Canvas.SetLeft(_outline, _region.X);
-        System.Windows.Controls.Canvas.SetTop(_outline, _region.Y);
+        Canvas.SetLeft(_outline, _region.X);
+        Canvas.SetTop(_outline, _region.Y);
         _outline.Width = _region.Width;
         _outline.Height = _region.Height;
 
@@ -287,15 +287,15 @@ public sealed class CustomRegionOverlay : System.Windows.Window
         // Measuring gives DesiredSize for the new text now, before layout runs, so the label can
         // be centred inside the region.
         _sizeLabel.Measure(new System.Windows.Size(double.PositiveInfinity, double.PositiveInfinity));
-        System.Windows.Controls.Canvas.SetLeft(_sizeLabel, _region.Left + (_region.Width - _sizeLabel.DesiredSize.Width) / 2);
-        System.Windows.Controls.Canvas.SetTop(_sizeLabel, _region.Top + (_region.Height - _sizeLabel.DesiredSize.Height) / 2);
+        Canvas.SetLeft(_sizeLabel, _region.Left + (_region.Width - _sizeLabel.DesiredSize.Width) / 2);
+        Canvas.SetTop(_sizeLabel, _region.Top + (_region.Height - _sizeLabel.DesiredSize.Height) / 2);
     }
 
     private static void SetHandle(Ellipse handle, double x, double y)
     {
         // Centres the 10-unit dot on the corner point.
-        System.Windows.Controls.Canvas.SetLeft(handle, x - handle.Width / 2);
-        System.Windows.Controls.Canvas.SetTop(handle, y - handle.Height / 2);
+        Canvas.SetLeft(handle, x - handle.Width / 2);
+        Canvas.SetTop(handle, y - handle.Height / 2);
     }
 
     private System.Drawing.Rectangle ToScreenRectangle()
