@@ -494,7 +494,7 @@ public partial class MainWindow
             container.Cursor = state == StepState.Disabled ? Cursors.Arrow : Cursors.Hand;
         }
 
-        FooterStepText.Text = $"Step {(int)_currentStep + 1} of 4 · {StepNames[(int)_currentStep]}";
+        FooterStepText.Text = $"Step {(int)_currentStep + 1} of {StepNames.Length} · {StepNames[(int)_currentStep]}";
     }
 
     private static void SetGlyphBrush(UIElement? glyph, string resourceKey)

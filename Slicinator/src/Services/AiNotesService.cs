@@ -287,7 +287,7 @@ public sealed class AiNotesService
         {
             _apiKey = apiKey;
             // A blank model setting falls back to a default model name.
-            TranscriptionModel = string.IsNullOrWhiteSpace(transcriptionModel) ? "gpt-4o-mini-transcribe" : transcriptionModel.Trim();
+            TranscriptionModel = string.IsNullOrWhiteSpace(transcriptionModel) ? RecordingPreferences.DefaultOpenAiTranscriptionModel : transcriptionModel.Trim();
         }
 
         public override string ProviderId => "openai";
@@ -328,7 +328,7 @@ public sealed class AiNotesService
             _endpoint = endpoint.Trim().TrimEnd('/');
             _apiKey = apiKey;
             // A blank API version falls back to a fixed default.
-            _apiVersion = string.IsNullOrWhiteSpace(apiVersion) ? "2024-10-21" : apiVersion.Trim();
+            _apiVersion = string.IsNullOrWhiteSpace(apiVersion) ? RecordingPreferences.DefaultAzureOpenAiApiVersion : apiVersion.Trim();
             TranscriptionModel = transcriptionDeployment.Trim();
         }
 

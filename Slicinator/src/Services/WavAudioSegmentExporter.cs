@@ -24,7 +24,7 @@ public sealed class WavAudioSegmentExporter
         var exported = new List<WavAudioSegment>();
         using var reader = new WaveFileReader(sourceAudioPath);
         var format = reader.WaveFormat;
-        var bytesPerSecond = (double)format.AverageBytesPerSecond;
+        var bytesPerSecond = format.AverageBytesPerSecond;
 
         for (var index = 0; index < segments.Count; index++)
         {
