@@ -53,7 +53,7 @@ public sealed class RecordingMetadataService
                 return FromEnvelope(videoPath, envelope).Interactions;
             }
 
-            var path = GetMetadataPath(videoPath);
+            var path = GetSidecarPath(videoPath);
             if (!File.Exists(path))
             {
                 return Array.Empty<RecordedInteraction>();
@@ -125,7 +125,7 @@ public sealed class RecordingMetadataService
         DeleteSidecarIfPresent(videoPath);
     }
 
-    private static string GetMetadataPath(string videoPath)
+    private static string GetSidecarPath(string videoPath)
     {
         var directory = Path.GetDirectoryName(videoPath) ?? string.Empty;
         // Example: dir/demo.mp4 maps to dir/demo.slicinator.json. Videos that differ only by
@@ -320,7 +320,7 @@ public sealed class RecordingMetadataService
 
     private static void DeleteSidecarIfPresent(string videoPath)
     {
-        var path = GetMetadataPath(videoPath);
+        var path = GetSidecarPath(videoPath);
         if (File.Exists(path))
         {
             File.Delete(path);
